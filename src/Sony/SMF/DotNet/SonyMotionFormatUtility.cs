@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
-using Sony.SMF.Json;
 using UnityEngine;
 using Formatting = Newtonsoft.Json.Formatting;
 
@@ -291,7 +290,7 @@ namespace Sony.SMF.DotNet
                 }
                 else return null;
 
-                var type = BoxType.None;
+                var type = BoxType.Null;
                 if (GetDataFromBytes(bytes, offset, typeof(string), out dst, out size, 4))
                 {
                     var typeFCC = dst as string;
@@ -308,7 +307,7 @@ namespace Sony.SMF.DotNet
                 // Boxes of unknown type, empty boxes, and payloads that fail to decode are kept
                 // with null data, and the payload is skipped by its declared size so parsing stays
                 // aligned.
-                if (dataSize > 0 && type != BoxType.None
+                if (dataSize > 0 && type != BoxType.Null
                     && GetDataTypeFromBoxType(type, out Type dataType)
                     && GetDataFromBytes(bytes, offset, dataType, out data, out size, dataSize))
                 {
