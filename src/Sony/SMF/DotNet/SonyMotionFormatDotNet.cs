@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -130,10 +131,11 @@ namespace Sony.SMF.DotNet
                 });
 
             // If parsing fails, for example on the default empty string, ip stays null. The IP box
-            // is then built around a null payload.
+            // is then built around a null payload. Otherwise it holds the address as a ulong of
+            // three decimal digits an octet: 192.168.1.1 is 192168001001.
             IPAddress.TryParse(senderIp, out var ip);
             this.BoxSenderDefinition = new Box(BoxType.SenderDefinition, new Box[] {
-                 new Box(BoxType.IpAddress, ip),
+                 new Box(BoxType.IpAddress, ip?.GetAddressBytes().Aggregate(0UL, (u, octet) => u * 1000 + octet)),
                  new Box(BoxType.RecievingPort, senderRecievingPort)
                 });
         }

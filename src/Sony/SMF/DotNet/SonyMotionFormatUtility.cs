@@ -483,6 +483,7 @@ namespace Sony.SMF.DotNet
             else if (o.GetType() == typeof(ushort)) bytesList.AddRange(BitConverter.GetBytes((ushort)o));
             else if (o.GetType() == typeof(short)) bytesList.AddRange(BitConverter.GetBytes((short)o));
             else if (o.GetType() == typeof(int)) bytesList.AddRange(BitConverter.GetBytes((int)o));
+            else if (o.GetType() == typeof(ulong)) bytesList.AddRange(BitConverter.GetBytes((ulong)o));
             else if (o.GetType() == typeof(string)) bytesList.AddRange(Encoding.ASCII.GetBytes(o as string));
 
             return bytesList.ToArray();
