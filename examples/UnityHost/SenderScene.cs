@@ -84,7 +84,8 @@ namespace UnityHost
         /// </summary>
         public void Run(double seconds)
         {
-            for (int step = 0; step < Math.Round(seconds / STEP_SECONDS); step++)
+            double steps = Math.Round(seconds / STEP_SECONDS);
+            for (int step = 0; step < steps; step++)
             {
                 Time.deltaTime = STEP_SECONDS;
                 Call(Player, "Update");

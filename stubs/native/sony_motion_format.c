@@ -281,6 +281,12 @@ int IsFrameDataBytes(int bytes_size, const uint8_t *bytes)
     return decode_frame(bytes_size, bytes, &ip, &port, &frame_number, &timestamp);
 }
 
+static void hand_out_transforms(float **rx, float **ry, float **rz, float **rw, float **px, float **py, float **pz)
+{
+    *rx = transforms[0]; *ry = transforms[1]; *rz = transforms[2]; *rw = transforms[3];
+    *px = transforms[4]; *py = transforms[5]; *pz = transforms[6];
+}
+
 /* On failure, size is 0. */
 int ConvertBytesToSkeletonDefinition(int bytes_size, const uint8_t *bytes,
     uint64_t *sender_ip, int *sender_port, int *size, int32_t **ids, int32_t **parents,
@@ -290,8 +296,7 @@ int ConvertBytesToSkeletonDefinition(int bytes_size, const uint8_t *bytes,
     *size = ok ? joint_count : 0;
     *ids = joint_ids;
     *parents = parent_ids;
-    *rx = transforms[0]; *ry = transforms[1]; *rz = transforms[2]; *rw = transforms[3];
-    *px = transforms[4]; *py = transforms[5]; *pz = transforms[6];
+    hand_out_transforms(rx, ry, rz, rw, px, py, pz);
     return ok;
 }
 
@@ -302,7 +307,6 @@ int ConvertBytesToFrameData(int bytes_size, const uint8_t *bytes,
     int ok = decode_frame(bytes_size, bytes, sender_ip, sender_port, frame_number, timestamp);
     *size = ok ? joint_count : 0;
     *ids = joint_ids;
-    *rx = transforms[0]; *ry = transforms[1]; *rz = transforms[2]; *rw = transforms[3];
-    *px = transforms[4]; *py = transforms[5]; *pz = transforms[6];
+    hand_out_transforms(rx, ry, rz, rw, px, py, pz);
     return ok;
 }
