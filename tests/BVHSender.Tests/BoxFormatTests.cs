@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using Sony.SMF.DotNet;
@@ -31,6 +33,27 @@ namespace BVHSender.Tests
         {
             Assert.Null(SonyMotionFormatUtility.ConvertMocopiSkeletonToSMF(TestFiles.MocopiMessage(1).Replace("<p>", "")));
             Assert.Null(SonyMotionFormatUtility.ConvertMocopiSkeletonToSMF(TestFiles.MocopiMessage(1, 200)));
+            Assert.Null(SonyMotionFormatUtility.ConvertMocopiSkeletonToSMF(TestFiles.MocopiMessage(1).Replace("|0.2|", "|x|")));
+        }
+
+        [Fact]
+        public void ConvertMocopiSkeletonToSMF_CommaDecimalLocale_StillReadsDots()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            var commaDecimal = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            commaDecimal.NumberFormat.NumberDecimalSeparator = ",";
+            commaDecimal.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = commaDecimal;
+            try
+            {
+                var motionFormat = SonyMotionFormatUtility.ConvertMocopiSkeletonToSMF(TestFiles.MocopiMessage(1));
+
+                Assert.Equal(0.1f, ((float[])Children(Children(Children(motionFormat.BoxData)[2])[5])[1].Data)[0]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -57,6 +80,22 @@ namespace BVHSender.Tests
             Assert.Null(SonyMotionFormatUtility.BytesToBoxes(sizeRunningPastTheEnd));
             Assert.Null(SonyMotionFormatUtility.BytesToSMF(SonyMotionFormatUtility.BoxesToBytes(new[] { motionFormat.BoxSenderDefinition, motionFormat.BoxData })));
             Assert.Null(SonyMotionFormatUtility.BytesToSMF(SonyMotionFormatUtility.BoxesToBytes(new[] { motionFormat.BoxHeader, motionFormat.BoxSenderDefinition })));
+        }
+
+        [Fact]
+        public void BytesToBoxes_ChildOfUnknownType_KeepsTheNextBoxInPlace()
+        {
+            var bytes = SonyMotionFormatUtility.BoxesToBytes(new[]
+            {
+                new Box(BoxType.Head, new[] { new Box(BoxType.FrameNumber, 5) }),
+                new Box(BoxType.FrameNumber, 7),
+            });
+            Encoding.ASCII.GetBytes("zzzz").CopyTo(bytes, 12);
+
+            var boxes = SonyMotionFormatUtility.BytesToBoxes(bytes);
+
+            Assert.Equal("null", Children(boxes[0])[0].Type);
+            Assert.Equal(7, boxes[1].Data);
         }
 
         [Fact]

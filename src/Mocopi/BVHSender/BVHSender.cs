@@ -549,22 +549,25 @@ namespace Mocopi.BVHSender
 
             int byteLength;
             IntPtr bytesPointer;
+            IntPtr[] pointers = new IntPtr[9];
             SMF.ConvertSkeletonDefinitionToBytes(
                 ConstBVHSender.DEFAULT_IP_ADDRESS,
                 ConstBVHSender.DEFAULT_PORT,
                 boneCount,
-                Array2Pointer(boneIds),
-                Array2Pointer(parentBoneIds),
-                Array2Pointer(rotX),
-                Array2Pointer(rotY),
-                Array2Pointer(rotZ),
-                Array2Pointer(rotW),
-                Array2Pointer(posX),
-                Array2Pointer(posY),
-                Array2Pointer(posZ),
+                pointers[0] = Array2Pointer(boneIds),
+                pointers[1] = Array2Pointer(parentBoneIds),
+                pointers[2] = Array2Pointer(rotX),
+                pointers[3] = Array2Pointer(rotY),
+                pointers[4] = Array2Pointer(rotZ),
+                pointers[5] = Array2Pointer(rotW),
+                pointers[6] = Array2Pointer(posX),
+                pointers[7] = Array2Pointer(posY),
+                pointers[8] = Array2Pointer(posZ),
                 out byteLength,
                 out bytesPointer
             );
+            // The library has copied the arrays into its packet, so their memory goes back now.
+            foreach (IntPtr pointer in pointers) Marshal.FreeCoTaskMem(pointer);
             // The native buffer is copied into a managed array before sending.
             byte[] bytes = Pointer2Array<byte>(bytesPointer, byteLength);
 
@@ -662,23 +665,25 @@ namespace Mocopi.BVHSender
 
             int byteLength;
             IntPtr bytesPointer;
+            IntPtr[] pointers = new IntPtr[8];
             SMF.ConvertFrameDataToBytes(
                 ConstBVHSender.DEFAULT_IP_ADDRESS,
                 ConstBVHSender.DEFAULT_PORT,
                 frameNumber,
                 dataTime,
                 boneCount,
-                Array2Pointer(boneIds),
-                Array2Pointer(rotX),
-                Array2Pointer(rotY),
-                Array2Pointer(rotZ),
-                Array2Pointer(rotW),
-                Array2Pointer(posX),
-                Array2Pointer(posY),
-                Array2Pointer(posZ),
+                pointers[0] = Array2Pointer(boneIds),
+                pointers[1] = Array2Pointer(rotX),
+                pointers[2] = Array2Pointer(rotY),
+                pointers[3] = Array2Pointer(rotZ),
+                pointers[4] = Array2Pointer(rotW),
+                pointers[5] = Array2Pointer(posX),
+                pointers[6] = Array2Pointer(posY),
+                pointers[7] = Array2Pointer(posZ),
                 out byteLength,
                 out bytesPointer
             );
+            foreach (IntPtr pointer in pointers) Marshal.FreeCoTaskMem(pointer);
             byte[] bytes = Pointer2Array<byte>(bytesPointer, byteLength);
 
             if (udpClient != null)

@@ -20,10 +20,15 @@ namespace Mocopi.BVHSender.MacOS
         /// </summary>
         private static Action<string> _selectedFilePathCallback;
 
+        /// <summary>
+        /// Held here so the delegate handed to native code is not collected before the panel calls it.
+        /// </summary>
+        private static readonly AsyncCallback _asyncCallback = SelectedFilePathCallback;
+
         public static void CallRunOpenMotionFilePanel(string title, Action<string> selectedFilePathCallback)
         {
             _selectedFilePathCallback = selectedFilePathCallback;
-            RunOpenMotionFilePanel(title, SelectedFilePathCallback);
+            RunOpenMotionFilePanel(title, _asyncCallback);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -94,6 +95,9 @@ namespace Sony.SMF.DotNet
             // Fewer than 232 fields means an incomplete or stop message, and the bone reads below
             // would index past the end.
             if (splitMessageData.Length < MOCOPI_FRAME_DATA_MIN_SIZE + 1) return null; //invalid or stop data
+            // Bone fields are dot-decimal whatever the locale; one that does not parse makes the message invalid.
+            if (splitMessageData.Skip(37).Take(MOCOPI_SKELETON_BONE_NUM * MOCOPI_PACKET_BONE_DATA_SIZE)
+                .Any(field => !double.TryParse(field, NumberStyles.Float, CultureInfo.InvariantCulture, out _))) return null;
 
             //骨格情報
             var pos = 37;
@@ -105,14 +109,14 @@ namespace Sony.SMF.DotNet
             for (var i = 0; i < MOCOPI_SKELETON_BONE_NUM; i++)
             {
                 bonePositions[i] = new Vector3(
-                    (float)Convert.ToDouble(splitMessageData[pos]),
-                    (float)Convert.ToDouble(splitMessageData[pos + 1]),
-                    (float)Convert.ToDouble(splitMessageData[pos + 2]));
+                    (float)Convert.ToDouble(splitMessageData[pos], CultureInfo.InvariantCulture),
+                    (float)Convert.ToDouble(splitMessageData[pos + 1], CultureInfo.InvariantCulture),
+                    (float)Convert.ToDouble(splitMessageData[pos + 2], CultureInfo.InvariantCulture));
                 boneRotations[i] = new Quaternion(
-                    (float)Convert.ToDouble(splitMessageData[pos + 3]),
-                    (float)Convert.ToDouble(splitMessageData[pos + 4]),
-                    (float)Convert.ToDouble(splitMessageData[pos + 5]),
-                    (float)Convert.ToDouble(splitMessageData[pos + 6]));
+                    (float)Convert.ToDouble(splitMessageData[pos + 3], CultureInfo.InvariantCulture),
+                    (float)Convert.ToDouble(splitMessageData[pos + 4], CultureInfo.InvariantCulture),
+                    (float)Convert.ToDouble(splitMessageData[pos + 5], CultureInfo.InvariantCulture),
+                    (float)Convert.ToDouble(splitMessageData[pos + 6], CultureInfo.InvariantCulture));
                 pos += MOCOPI_PACKET_BONE_DATA_SIZE;
             }
 
@@ -311,7 +315,7 @@ namespace Sony.SMF.DotNet
                     && GetDataTypeFromBoxType(type, out Type dataType)
                     && GetDataFromBytes(bytes, offset, dataType, out data, out size, dataSize))
                 {
-                    offset += size;
+                    offset += dataSize;
                 }
                 else
                 {
