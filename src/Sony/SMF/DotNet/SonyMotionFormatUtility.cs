@@ -95,12 +95,12 @@ namespace Sony.SMF.DotNet
             // Fewer than 232 fields means an incomplete or stop message, and the bone reads below
             // would index past the end.
             if (splitMessageData.Length < MOCOPI_FRAME_DATA_MIN_SIZE + 1) return null; //invalid or stop data
-            // Bone fields are dot-decimal whatever the locale; one that does not parse makes the message invalid.
-            if (splitMessageData.Skip(37).Take(MOCOPI_SKELETON_BONE_NUM * MOCOPI_PACKET_BONE_DATA_SIZE)
-                .Any(field => !double.TryParse(field, NumberStyles.Float, CultureInfo.InvariantCulture, out _))) return null;
 
             //骨格情報
             var pos = 37;
+            // Bone fields are dot-decimal whatever the locale; one that does not parse makes the message invalid.
+            if (splitMessageData.Skip(pos).Take(MOCOPI_SKELETON_BONE_NUM * MOCOPI_PACKET_BONE_DATA_SIZE)
+                .Any(field => !double.TryParse(field, NumberStyles.Float, CultureInfo.InvariantCulture, out _))) return null;
             // Each of the 27 bones takes 7 fields (x, y, z position, then x, y, z, w rotation), so
             // the bone data runs over 27 * 7 = 189 fields.
             var bonePositions = new Vector3[MOCOPI_SKELETON_BONE_NUM];
