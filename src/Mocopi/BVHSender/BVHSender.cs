@@ -81,7 +81,7 @@ namespace Mocopi.BVHSender
         /// <summary>
         /// Marks that no frame has been sent yet in the current run.
         /// </summary>
-        public const int INVARID_FRAME_NUMBER = -1;
+        public const int INVALID_FRAME_NUMBER = -1;
     }
 
     /// <summary>
@@ -90,7 +90,7 @@ namespace Mocopi.BVHSender
     /// </summary>
     public class BVHSender : MonoBehaviour
     {
-        int previousFrame = ConstBVHSender.INVARID_FRAME_NUMBER;
+        int previousFrame = ConstBVHSender.INVALID_FRAME_NUMBER;
 
         bool isSending;
 
@@ -152,7 +152,7 @@ namespace Mocopi.BVHSender
             {
                 // Called on every fixed step, but it sends only when the player has reached a new
                 // frame number.
-                SendFramwData();
+                SendFrameData();
 
                 if (Time.frameCount % 100 == 0)
                 {
@@ -281,7 +281,7 @@ namespace Mocopi.BVHSender
 
             // Reset so the first frame of this run is sent even if it has the same number as the
             // last frame sent before.
-            previousFrame = ConstBVHSender.INVARID_FRAME_NUMBER;
+            previousFrame = ConstBVHSender.INVALID_FRAME_NUMBER;
 
             // Perform input validation
             bool isError = false;
@@ -386,7 +386,7 @@ namespace Mocopi.BVHSender
             bvhPlayer.CurrentTime = 0;
             bvhPlayer.IsPlay = false;
 
-            // Disconect from UDP
+            // Disconnect from UDP
             if (udpClient != null)
             {
                 udpClient.Close();
@@ -596,7 +596,7 @@ namespace Mocopi.BVHSender
         /// <summary>
         /// Send frame data
         /// </summary>
-        void SendFramwData()
+        void SendFrameData()
         {
             // Get current frame data
             BVHFrameData frameData = bvhPlayer.BVHManager.GetFrameDataByTime(bvhPlayer.CurrentTime);
