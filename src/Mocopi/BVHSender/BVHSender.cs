@@ -414,10 +414,9 @@ namespace Mocopi.BVHSender
         public bool IsValidateInputIpAddress()
         {
             string ipString = inputFieldIpAddress.text;
-            IPAddress dummy;
             if (
                 string.IsNullOrEmpty(ipString) ||
-                IPAddress.TryParse(ipString, out dummy) == false ||
+                IPAddress.TryParse(ipString, out _) == false ||
                 Regex.IsMatch(ipString, ConstBVHSender.REGEX_IP_ADDRESS) == false
             )
             {

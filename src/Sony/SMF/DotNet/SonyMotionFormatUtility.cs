@@ -480,7 +480,7 @@ namespace Sony.SMF.DotNet
                 var floats = o as float[];
                 foreach (var val in floats)
                 {
-                    bytesList.AddRange((BitConverter.GetBytes(val)));
+                    bytesList.AddRange(BitConverter.GetBytes(val));
                 }
             }
             else if (o.GetType() == typeof(float)) bytesList.AddRange(BitConverter.GetBytes((float)o));
