@@ -31,7 +31,7 @@ namespace Sony.SMF.DotNet
         public Box()
         {
             // A box built this way has no payload. Data stays null and the size is zero.
-            Type = "null";
+            Type = SonyMotionFormatConst.BoxType4CC.NULL;
             DataSize = 0;
         }
 
@@ -44,7 +44,7 @@ namespace Sony.SMF.DotNet
             // Null boxes skip the size calculation because their Data stays null.
             if (boxType == BoxType.Null)
             {
-                Type = "null";
+                Type = SonyMotionFormatConst.BoxType4CC.NULL;
                 DataSize = 0;
                 return;
             }

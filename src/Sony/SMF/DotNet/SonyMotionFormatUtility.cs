@@ -174,11 +174,11 @@ namespace Sony.SMF.DotNet
             {
                 // A header and a data box are required; a missing sender definition is allowed and
                 // stays null.
-                if (box.Type == "head")
+                if (box.Type == SonyMotionFormatConst.BoxType4CC.HEAD_BOX)
                 {
                     boxHeader = box;
                 }
-                else if (box.Type == "sndf")
+                else if (box.Type == SonyMotionFormatConst.BoxType4CC.SENDER_DEFINITION_BOX)
                 {
                     boxSenderDefinition = box;
                 }
@@ -197,7 +197,7 @@ namespace Sony.SMF.DotNet
             var dict = new Dictionary<string, object>();
             // Wraps the format under a single "smf0" key so the JSON has one root, which the XML
             // conversion needs.
-            dict.Add("smf0", motionFormat);
+            dict.Add(SonyMotionFormatConst.FORMAT_TYPE_NAME_4CC, motionFormat);
             return LitJson.JsonMapper.ToJson(dict);
         }
 
